@@ -159,7 +159,7 @@ namespace SQLite
                             if (reader.FieldCount > 0)
                             {
                                 object obj = reader.GetValue(0);
-                                if (obj != null)
+                                if (obj != null && obj != DBNull.Value)
                                 {
                                     Type objType = obj.GetType();
                                     try
@@ -263,7 +263,7 @@ namespace SQLite
                             {
                                 T retObj;
                                 object obj = reader.GetValue(0);
-                                if (obj != null)
+                                if (obj != null && obj != DBNull.Value)
                                 {
                                     Type objType = obj.GetType();
                                     try
