@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace Utils.Serialization
@@ -18,6 +19,8 @@ namespace Utils.Serialization
             private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
             private readonly Type type;
+            // GetField is called for every column of every row, so each name is looked up once.
+            private readonly Dictionary<string, IObjectField> fields = new Dictionary<string, IObjectField>();
 
             public FieldObjectType(Type type)
             {
@@ -26,8 +29,14 @@ namespace Utils.Serialization
 
             public IObjectField GetField(string name)
             {
-                FieldInfo field = this.type.GetField(name, InstanceFields);
-                return field == null ? null : new ObjectField(field);
+                IObjectField field;
+                if (!this.fields.TryGetValue(name, out field))
+                {
+                    FieldInfo info = this.type.GetField(name, InstanceFields);
+                    field = info == null ? null : new ObjectField(info);
+                    this.fields[name] = field;
+                }
+                return field;
             }
         }
 
