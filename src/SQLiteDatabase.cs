@@ -76,7 +76,14 @@ namespace SQLite
                         }
                         else if (retType.IsPrimitive && outType.IsPrimitive)
                         {
-                            result = (T)Convert.ChangeType(outVal, retType);
+                            try
+                            {
+                                result = (T)Convert.ChangeType(outVal, retType);
+                            }
+                            catch
+                            {
+                                result = default(T);
+                            }
                         }
                     }
                 }
@@ -361,8 +368,10 @@ namespace SQLite
 
                 return success;
             }
-            catch (InvalidCastException)
+            catch (Exception e) when (e is InvalidCastException || e is OverflowException || e is FormatException)
             {
+                // A typed getter refused another storage class, a value out of range or text that
+                // is no date: the raw value goes to the mapper, which converts it or returns false.
                 object val = reader.GetValue(fieldIndex);
                 return field.SetValue(obj, val);
             }

@@ -39,6 +39,7 @@ namespace SQLite.Tests
             public string count;
             public int name;
             public decimal price;
+            public byte size;
         }
 
         /// <summary>
@@ -145,6 +146,7 @@ namespace SQLite.Tests
             Assert.Equal(0, this.database.QueryScalar<int>("SELECT count FROM item WHERE name = 'none'"));
             Assert.Equal(0, this.database.QueryScalar<int>("SELECT count FROM item WHERE name = 'pear'"));
             Assert.Equal(0, this.database.QueryScalar<int>("SELECT name FROM item WHERE name = 'apple'"));
+            Assert.Equal(0, this.database.QueryScalar<int>("SELECT 3000000000"));
         }
 
         [Fact]
@@ -195,6 +197,8 @@ namespace SQLite.Tests
             Assert.Equal("3", converted.count);
             Assert.Equal(0, converted.name);
             Assert.Equal(0.5m, converted.price);
+            Assert.True(this.database.QuerySingle("SELECT 300 AS size", out converted));
+            Assert.Equal(0, converted.size);
         }
 
         [Fact]
