@@ -1,5 +1,4 @@
 using Mono.Data.Sqlite;
-using Utils;
 using Utils.Serialization;
 using System;
 using System.Collections.Generic;
