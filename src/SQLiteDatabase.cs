@@ -21,12 +21,12 @@ namespace SQLite
             {
                 databasePath = string.Format("file://{0}", databasePath);
             }
-            var connectionString = new SqliteConnectionStringBuilder();
-            connectionString.Uri = databasePath;
+            var connectionStringBuilder = new SqliteConnectionStringBuilder();
+            connectionStringBuilder.Uri = databasePath;
             // Persist keeps the rollback journal file between transactions; Off disables
             // journaling, so a crash mid-write can leave the file inconsistent.
-            connectionString.JournalMode = persist ? SQLiteJournalModeEnum.Persist : SQLiteJournalModeEnum.Off;
-            this.connection = new SqliteConnection(connectionString.ConnectionString);
+            connectionStringBuilder.JournalMode = persist ? SQLiteJournalModeEnum.Persist : SQLiteJournalModeEnum.Off;
+            this.connection = new SqliteConnection(connectionStringBuilder.ConnectionString);
             this.connection.Open();
         }
 
@@ -114,7 +114,7 @@ namespace SQLite
                     // A null mapper falls back to the all-field mapper.
                     mapper = ObjectMappers.AllFieldMapper;
                 }
-                IObjectType serializedMapper = mapper.GetTypeMapper(retType);
+                IObjectType typeMapper = mapper.GetTypeMapper(retType);
                 using (SqliteCommand command = new SqliteCommand(sqlQuery, this.connection))
                 using (SqliteDataReader reader = command.ExecuteReader(CommandBehavior.SingleRow))
                 {
@@ -129,7 +129,7 @@ namespace SQLite
                             for (int i = 0; i < fieldCount; i++)
                             {
                                 string name = reader.GetName(i);
-                                var field = serializedMapper.GetField(name);
+                                var field = typeMapper.GetField(name);
                                 // Columns with no matching field, or whose field disallows
                                 // deserialization, are skipped silently.
                                 if (field != null && field.AllowDeserialize)
@@ -229,7 +229,7 @@ namespace SQLite
                 {
                     mapper = ObjectMappers.AllFieldMapper;
                 }
-                IObjectType serializedMapper = mapper.GetTypeMapper(retType);
+                IObjectType typeMapper = mapper.GetTypeMapper(retType);
 
                 using (SqliteCommand command = new SqliteCommand(sqlQuery, this.connection))
                 using (SqliteDataReader reader = command.ExecuteReader(CommandBehavior.SequentialAccess))
@@ -243,7 +243,7 @@ namespace SQLite
                             for (int i = 0; i < fieldCount; i++)
                             {
                                 string name = reader.GetName(i);
-                                var field = serializedMapper.GetField(name);
+                                var field = typeMapper.GetField(name);
                                 if (field != null && field.AllowDeserialize)
                                 {
                                     ReadField(reader, i, tmpObj, field);
