@@ -93,8 +93,7 @@ namespace SQLite
 
         public bool QuerySingle<T>(string sqlQuery, out T result)
         {
-            IObjectMapper mapper = ObjectMappers.AllFieldMapper;
-            return QuerySingle<T>(sqlQuery, mapper, out result);
+            return QuerySingle<T>(sqlQuery, ObjectMappers.AllFieldMapper, out result);
         }
 
         /// <summary>
@@ -167,10 +166,9 @@ namespace SQLite
                                 object obj = reader.GetValue(0);
                                 if (obj != null && obj != DBNull.Value)
                                 {
-                                    Type objType = obj.GetType();
                                     try
                                     {
-                                        if (retType.IsAssignableFrom(objType))
+                                        if (retType.IsAssignableFrom(obj.GetType()))
                                         {
                                             result = (T)obj;
                                         }
@@ -212,8 +210,7 @@ namespace SQLite
 
         public T[] QueryMultiple<T>(string sqlQuery)
         {
-            IObjectMapper mapper = ObjectMappers.AllFieldMapper;
-            return QueryMultiple<T>(sqlQuery, mapper);
+            return QueryMultiple<T>(sqlQuery, ObjectMappers.AllFieldMapper);
         }
 
         /// <summary>
@@ -271,10 +268,9 @@ namespace SQLite
                                 object obj = reader.GetValue(0);
                                 if (obj != null && obj != DBNull.Value)
                                 {
-                                    Type objType = obj.GetType();
                                     try
                                     {
-                                        if (retType.IsAssignableFrom(objType))
+                                        if (retType.IsAssignableFrom(obj.GetType()))
                                         {
                                             retObj = (T)obj;
                                         }
@@ -371,8 +367,7 @@ namespace SQLite
             {
                 // A typed getter refused another storage class, a value out of range or text that
                 // is no date: the raw value goes to the mapper, which converts it or returns false.
-                object val = reader.GetValue(fieldIndex);
-                return field.SetValue(obj, val);
+                return field.SetValue(obj, reader.GetValue(fieldIndex));
             }
         }
     }
